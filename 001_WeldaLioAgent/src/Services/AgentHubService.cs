@@ -173,7 +173,7 @@ public class AgentHubService(
 
         // Toplu imza — isi arka planda calistir; ilerlemeyi ProcessBatch degil
         // ayri BatchRowDone cagrilariyla sunucuya bildir.
-        _connection.On<BatchProcessCommand, string>("ProcessBatch", (command, pin) =>
+        _connection.On<BatchProcessCommand, string, string>("ProcessBatch", (command, pin) =>
         {
             _ = Task.Run(() => RunBatchAsync(command, pin, ct));
             return Task.FromResult("queued");

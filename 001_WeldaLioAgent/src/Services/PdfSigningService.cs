@@ -68,8 +68,8 @@ public class PdfSigningService
             using var session = slots[0].OpenSession(SessionType.ReadOnly);
             session.Login(CKU.CKU_USER, pin);
 
-            // The first X.509 certificate object found is taken as the signing certificate,
-            // without matching it to the private key.
+            // The signing certificate is the X.509 certificate whose CKA_ID matches a key on the
+            // token, so CA certificates stored beside it are not picked.
             var certHandle = FindCertificate(session, factories);
             if (certHandle == null)
                 return Fail(command.JobId, "Token'da imza sertifikası bulunamadı.");
@@ -338,7 +338,13 @@ public class PdfSigningService
             f.ObjectAttributeFactory.Create(CKA.CKA_CLASS,       CKO.CKO_CERTIFICATE),
             f.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509)
         };
-        return session.FindAllObjects(attrs).FirstOrDefault();
+        var certs = session.FindAllObjects(attrs);
+        var keyIds = session.FindAllObjects(new List<IObjectAttribute> { f.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY) })
+            .Concat(session.FindAllObjects(new List<IObjectAttribute> { f.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY) }))
+            .Select(k => Convert.ToHexString(session.GetAttributeValue(k, new List<CKA> { CKA.CKA_ID })[0].GetValueAsByteArray() ?? []))
+            .ToHashSet();
+        return certs.FirstOrDefault(c => keyIds.Contains(Convert.ToHexString(session.GetAttributeValue(c, new List<CKA> { CKA.CKA_ID })[0].GetValueAsByteArray() ?? [])))
+               ?? certs.FirstOrDefault();
     }
 
     static IObjectHandle? FindPrivateKey(ISession session, Pkcs11InteropFactories f)

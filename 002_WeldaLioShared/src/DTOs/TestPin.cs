@@ -8,4 +8,4 @@ public record TestPinCommand(string Pin);
 /// <param name="Success">PIN doğru mu?</param>
 /// <param name="Message">Başarısızsa gösterilecek açıklama.</param>
 /// <param name="Locked">PIN kilitlendi mi?</param>
-public record TestPinResult(bool Success, string? Message, bool Locked);
+public record TestPinResult(bool Success, string? Message, bool Locked = false);

@@ -1,0 +1,153 @@
+// iText 8 yerine geçen stand-in (stubs/iText): font dosyası yükleme, ölçme ve gömme;
+// işi PDFsharp 6.2.4 ile yapar (Unicode/Identity-H gömülü TrueType, Linux için kendi IFontResolver'ı).
+using System.Buffers.Binary;
+using iText.IO.Font;
+using PdfSharp.Drawing;
+using PdfSharp.Fonts;
+using PdfSharp.Pdf;
+
+namespace iText.IO.Font
+{
+    public static class PdfEncodings
+    {
+        /// <summary>Only this encoding is supported: text is always embedded as Unicode (CID, Identity-H).</summary>
+        public const string IDENTITY_H = "Identity-H";
+    }
+
+    /// <summary>A loaded font file, known to PDFsharp under its own face name.</summary>
+    public class FontProgram
+    {
+        internal readonly string FaceName;
+        internal FontProgram(string faceName) => FaceName = faceName;
+    }
+
+    public static class FontProgramFactory
+    {
+        public static FontProgram CreateFont(string path) => new(FontFiles.Register(path, 0));
+
+        /// <summary>ttcIndex picks a face from a .ttc collection; <paramref name="cached"/> is ignored (files are always cached).</summary>
+        public static FontProgram CreateFont(string path, int ttcIndex, bool cached) => new(FontFiles.Register(path, ttcIndex));
+    }
+
+    /// <summary>
+    /// PDFsharp's font resolver: every loaded file gets a face name "itext-font-N". A bold request
+    /// resolves to the same file with bold simulation (Property.BOLD_SIMULATION).
+    /// </summary>
+    internal sealed class FontFiles : IFontResolver
+    {
+        static readonly FontFiles Instance = new();
+        static readonly Dictionary<string, string> FaceByFile = new();
+        static readonly Dictionary<string, byte[]> DataByFace = new();
+
+        static FontFiles()
+        {
+            if (GlobalFontSettings.FontResolver == null) GlobalFontSettings.FontResolver = Instance;
+            else if (GlobalFontSettings.FallbackFontResolver == null) GlobalFontSettings.FallbackFontResolver = Instance;
+        }
+
+        internal static string Register(string path, int ttcIndex)
+        {
+            var key = System.IO.Path.GetFullPath(path) + "#" + ttcIndex;
+            lock (DataByFace)
+            {
+                if (FaceByFile.TryGetValue(key, out var face)) return face;
+                var data = SingleFace(System.IO.File.ReadAllBytes(path), ttcIndex);
+                face = "itext-font-" + DataByFace.Count;
+                DataByFace[face] = data;
+                return FaceByFile[key] = face;
+            }
+        }
+
+        // Checks the file is TrueType/OpenType; for a collection (.ttc) copies the chosen face's
+        // tables into a standalone font file, which is what PDFsharp reads.
+        static byte[] SingleFace(byte[] f, int index)
+        {
+            uint tag = f.Length >= 12 ? BinaryPrimitives.ReadUInt32BigEndian(f) : 0;
+            if (tag != 0x74746366) // not "ttcf"
+            {
+                if (tag != 0x00010000 && tag != 0x74727565 && tag != 0x4F54544F) // 1.0, "true", "OTTO"
+                    throw new IOException("TrueType/OpenType font değil.");
+                if (index > 0) throw new ArgumentOutOfRangeException(nameof(index), "Font koleksiyon (.ttc) değil.");
+                return f;
+            }
+            int count = (int)BinaryPrimitives.ReadUInt32BigEndian(f.AsSpan(8));
+            if (index < 0 || index >= count) throw new ArgumentOutOfRangeException(nameof(index));
+            int dir = (int)BinaryPrimitives.ReadUInt32BigEndian(f.AsSpan(12 + 4 * index));
+            int tables = BinaryPrimitives.ReadUInt16BigEndian(f.AsSpan(dir + 4));
+            int head = 12 + 16 * tables, size = head;
+            for (int i = 0; i < tables; i++)
+                size += (int)(BinaryPrimitives.ReadUInt32BigEndian(f.AsSpan(dir + 12 + 16 * i + 12)) + 3) & ~3;
+            var o = new byte[size];
+            f.AsSpan(dir, head).CopyTo(o);
+            int pos = head;
+            for (int i = 0; i < tables; i++)
+            {
+                var rec = o.AsSpan(12 + 16 * i);
+                int off = (int)BinaryPrimitives.ReadUInt32BigEndian(rec[8..]), len = (int)BinaryPrimitives.ReadUInt32BigEndian(rec[12..]);
+                f.AsSpan(off, len).CopyTo(o.AsSpan(pos));
+                BinaryPrimitives.WriteUInt32BigEndian(rec[8..], (uint)pos);
+                pos += (len + 3) & ~3;
+            }
+            return o;
+        }
+
+        public FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic)
+        {
+            lock (DataByFace) return DataByFace.ContainsKey(familyName) ? new FontResolverInfo(familyName, bold, italic) : null;
+        }
+
+        public byte[]? GetFont(string faceName)
+        {
+            lock (DataByFace) return DataByFace.GetValueOrDefault(faceName);
+        }
+    }
+}
+
+namespace iText.Kernel.Font
+{
+    public class PdfFont
+    {
+        internal readonly string FaceName;
+        internal PdfFont(string faceName) => FaceName = faceName;
+
+        // Default font for text whose element sets none (SignatureFieldAppearance.SetContent(string)).
+        static PdfFont? _default;
+        internal static PdfFont Default => _default ??= new PdfFont(
+            FontFiles.Register("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", 0));
+
+        static readonly XGraphics Measure = XGraphics.CreateMeasureContext(
+            new XSize(1000, 1000), XGraphicsUnit.Point, XPageDirection.Downwards, null!);
+
+        internal XFont MakeXFont(double size, bool simulateBold = false) =>
+            new(FaceName, size, simulateBold ? XFontStyleEx.Bold : XFontStyleEx.Regular,
+                new XPdfFontOptions(PdfFontEncoding.Unicode, PdfFontEmbedding.TryComputeSubset));
+
+        /// <summary>Advance width of the text in points at the given size.</summary>
+        public float GetWidth(string text, float fontSize) => (float)MeasureWidth(text, fontSize);
+
+        internal double MeasureWidth(string text, double size, bool simulateBold = false)
+        {
+            if (text.Length == 0) return 0;
+            lock (Measure) return Measure.MeasureString(text, MakeXFont(size, simulateBold)).Width;
+        }
+
+        /// <summary>Ascent and descent (both positive) in points.</summary>
+        internal (double Ascent, double Descent) VerticalMetrics(double size)
+        {
+            var m = MakeXFont(size).Metrics;
+            return (m.Ascent * size / m.UnitsPerEm, Math.Abs(m.Descent) * size / m.UnitsPerEm);
+        }
+    }
+
+    public static class PdfFontFactory
+    {
+        public enum EmbeddingStrategy { FORCE_EMBEDDED }
+
+        /// <summary>The font is always embedded (subset) with Unicode/Identity-H encoding.</summary>
+        public static PdfFont CreateFont(string path, string encoding, EmbeddingStrategy embeddingStrategy) =>
+            CreateFont(FontProgramFactory.CreateFont(path), encoding, embeddingStrategy);
+
+        public static PdfFont CreateFont(FontProgram fontProgram, string encoding, EmbeddingStrategy embeddingStrategy) =>
+            new(fontProgram.FaceName);
+    }
+}
