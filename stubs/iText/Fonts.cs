@@ -25,7 +25,7 @@ namespace iText.IO.Font
     {
         public static FontProgram CreateFont(string path) => new(FontFiles.Register(path, 0));
 
-        /// <summary>ttcIndex picks a face from a .ttc collection; <paramref name="cached"/> is ignored (files are always cached).</summary>
+        /// <summary>Only face 0 of a plain font file; <paramref name="cached"/> is ignored (files are always cached).</summary>
         public static FontProgram CreateFont(string path, int ttcIndex, bool cached) => new(FontFiles.Register(path, ttcIndex));
     }
 
@@ -58,37 +58,14 @@ namespace iText.IO.Font
             }
         }
 
-        // Checks the file is TrueType/OpenType; for a collection (.ttc) copies the chosen face's
-        // tables into a standalone font file, which is what PDFsharp reads.
+        // Checks the file is TrueType/OpenType, which is what PDFsharp reads; collections (.ttc) are not.
         static byte[] SingleFace(byte[] f, int index)
         {
             uint tag = f.Length >= 12 ? BinaryPrimitives.ReadUInt32BigEndian(f) : 0;
-            if (tag != 0x74746366) // not "ttcf"
-            {
-                if (tag != 0x00010000 && tag != 0x74727565 && tag != 0x4F54544F) // 1.0, "true", "OTTO"
-                    throw new IOException("TrueType/OpenType font değil.");
-                if (index > 0) throw new ArgumentOutOfRangeException(nameof(index), "Font koleksiyon (.ttc) değil.");
-                return f;
-            }
-            int count = (int)BinaryPrimitives.ReadUInt32BigEndian(f.AsSpan(8));
-            if (index < 0 || index >= count) throw new ArgumentOutOfRangeException(nameof(index));
-            int dir = (int)BinaryPrimitives.ReadUInt32BigEndian(f.AsSpan(12 + 4 * index));
-            int tables = BinaryPrimitives.ReadUInt16BigEndian(f.AsSpan(dir + 4));
-            int head = 12 + 16 * tables, size = head;
-            for (int i = 0; i < tables; i++)
-                size += (int)(BinaryPrimitives.ReadUInt32BigEndian(f.AsSpan(dir + 12 + 16 * i + 12)) + 3) & ~3;
-            var o = new byte[size];
-            f.AsSpan(dir, head).CopyTo(o);
-            int pos = head;
-            for (int i = 0; i < tables; i++)
-            {
-                var rec = o.AsSpan(12 + 16 * i);
-                int off = (int)BinaryPrimitives.ReadUInt32BigEndian(rec[8..]), len = (int)BinaryPrimitives.ReadUInt32BigEndian(rec[12..]);
-                f.AsSpan(off, len).CopyTo(o.AsSpan(pos));
-                BinaryPrimitives.WriteUInt32BigEndian(rec[8..], (uint)pos);
-                pos += (len + 3) & ~3;
-            }
-            return o;
+            if (tag != 0x00010000 && tag != 0x74727565 && tag != 0x4F54544F) // 1.0, "true", "OTTO"
+                throw new IOException("TrueType/OpenType font değil.");
+            if (index > 0) throw new ArgumentOutOfRangeException(nameof(index), "Font koleksiyon (.ttc) değil.");
+            return f;
         }
 
         public FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic)
