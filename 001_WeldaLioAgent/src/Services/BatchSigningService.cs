@@ -19,6 +19,8 @@ public class BatchSigningService(
         SignatureAppearance? appearance = null)
     {
         string certName = $"{person.RowIndex:D3}_{person.TcNo}_sertifika.pdf", cardName = $"{person.RowIndex:D3}_{person.TcNo}_kimlik.png";
+        BatchRowResult Failed(string? error) =>
+            new(new(batchJobId, person.RowIndex, person.FullName, false, error, null, null), certName, null, cardName, null);
         try
         {
             var data = new CertPersonData(person.FullName, person.BelgeNo, person.GecerlilikDate,
@@ -30,8 +32,7 @@ public class BatchSigningService(
 
             var cmd = new SignPdfCommand(Guid.NewGuid(), Guid.Empty, "", page, x, y, width, height, false, cert, appearance);
             var signed = demoMode ? await demoSigner.SignAsync(cmd) : await signingService.SignAsync(cmd, pin ?? "", driverPath);
-            if (!signed.Success)
-                return new(new(batchJobId, person.RowIndex, person.FullName, false, signed.ErrorMessage, null, null), certName, null, cardName, null);
+            if (!signed.Success) return Failed(signed.ErrorMessage);
 
             var card = DrawIdCard(person);
             string certPath = Path.Combine(outputDir, certName), cardPath = Path.Combine(outputDir, cardName);
@@ -42,7 +43,7 @@ public class BatchSigningService(
         catch (Exception ex)
         {
             logger.LogError(ex, "Toplu satır hatası: {Row}", person.RowIndex);
-            return new(new(batchJobId, person.RowIndex, person.FullName, false, ex.Message, null, null), certName, null, cardName, null);
+            return Failed(ex.Message);
         }
     }
 

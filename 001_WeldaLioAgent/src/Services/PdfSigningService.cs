@@ -338,13 +338,12 @@ public class PdfSigningService
             f.ObjectAttributeFactory.Create(CKA.CKA_CLASS,       CKO.CKO_CERTIFICATE),
             f.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509)
         };
+        string Id(IObjectHandle h) => Convert.ToHexString(session.GetAttributeValue(h, new List<CKA> { CKA.CKA_ID })[0].GetValueAsByteArray() ?? []);
+        var keyIds = new[] { CKO.CKO_PRIVATE_KEY, CKO.CKO_PUBLIC_KEY }
+            .SelectMany(c => session.FindAllObjects(new List<IObjectAttribute> { f.ObjectAttributeFactory.Create(CKA.CKA_CLASS, c) }))
+            .Select(Id).ToHashSet();
         var certs = session.FindAllObjects(attrs);
-        var keyIds = session.FindAllObjects(new List<IObjectAttribute> { f.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY) })
-            .Concat(session.FindAllObjects(new List<IObjectAttribute> { f.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PUBLIC_KEY) }))
-            .Select(k => Convert.ToHexString(session.GetAttributeValue(k, new List<CKA> { CKA.CKA_ID })[0].GetValueAsByteArray() ?? []))
-            .ToHashSet();
-        return certs.FirstOrDefault(c => keyIds.Contains(Convert.ToHexString(session.GetAttributeValue(c, new List<CKA> { CKA.CKA_ID })[0].GetValueAsByteArray() ?? [])))
-               ?? certs.FirstOrDefault();
+        return certs.FirstOrDefault(c => keyIds.Contains(Id(c))) ?? certs.FirstOrDefault();
     }
 
     static IObjectHandle? FindPrivateKey(ISession session, Pkcs11InteropFactories f)
