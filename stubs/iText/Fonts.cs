@@ -87,6 +87,15 @@ namespace iText.Kernel.Font
         internal readonly string FaceName;
         internal PdfFont(string faceName) => FaceName = faceName;
 
+        // As in a real PDF, a font object belongs to the first document it is drawn in (the shared
+        // default font aside); drawing it in another document fails.
+        object? _document;
+        internal void Use(object document)
+        {
+            if (this != _default && (_document ??= document) != document)
+                throw new InvalidOperationException("PdfFont başka bir PDF belgesine ait.");
+        }
+
         // Default font for text whose element sets none (SignatureFieldAppearance.SetContent(string)).
         static PdfFont? _default;
         internal static PdfFont Default => _default ??= new PdfFont(

@@ -168,6 +168,7 @@ namespace iText.Kernel.Pdf.Canvas
         public PdfCanvas ShowText(string text)
         {
             if (_font == null) throw new InvalidOperationException("ShowText: önce SetFontAndSize çağrılmalı.");
+            _font.Use(page.Page.Owner);
             G.DrawString(text, _font.MakeXFont(_size), new XSolidBrush(_fill.X), page.ToX(_lineX, _lineY),
                 XStringFormats.BaseLineLeft);
             return this;

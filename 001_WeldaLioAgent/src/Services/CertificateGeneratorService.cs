@@ -28,6 +28,9 @@ public class CertificateGeneratorService
 
     public byte[] Generate(byte[] templatePdf, CertPersonData p)
     {
+        // A PdfFont belongs to the document it was first used in, so fonts are loaded anew for each
+        // certificate.
+        _cache.Clear();
         using var inMs  = new MemoryStream(templatePdf);
         using var outMs = new MemoryStream();
 
@@ -151,8 +154,8 @@ public class CertificateGeneratorService
 
     PdfFont? LoadFont(FontKind kind)
     {
-        // Failed lookups are cached too, so a missing font is searched for only once per service
-        // instance.
+        // Failed lookups are cached too, so a missing font is searched for only once per
+        // certificate.
         if (_cache.TryGetValue(kind, out var cached)) return cached;
 
         PdfFont? result = TryFromCandidates(kind);
