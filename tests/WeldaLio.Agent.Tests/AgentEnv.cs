@@ -34,10 +34,7 @@ public sealed class AgentEnv : IAsyncLifetime
         var values = new Dictionary<string, string?> { ["Api:HubUrl"] = HubUrl + "/hubs/signing", ["Agent:LocalPort"] = "5383", ["Agent:MesulMudur"] = "Dr. Mehmet Kaya" };
         foreach (var (key, value) in settings) values[key] = value;
         var config = new ConfigurationBuilder().AddInMemoryCollection(values).Build();
-        var sp = new ServiceCollection().AddLogging().AddSingleton<IConfiguration>(config)
-            .AddSingleton<PdfSigningService>().AddSingleton<DemoSigningService>().AddSingleton<CertificateGeneratorService>()
-            .AddSingleton<BatchSigningService>().AddSingleton<PinTestService>().AddSingleton<LocalSignServer>()
-            .BuildServiceProvider();
+        var sp = new ServiceCollection().AddLogging().AddSingleton<IConfiguration>(config).AddAgentServices().BuildServiceProvider();
         var agent = new RunningAgent(ActivatorUtilities.CreateInstance<AgentHubService>(sp), new CancellationTokenSource(), this, waitTc);
         await agent.Hub.StartAsync(agent.Stop.Token);
         if (waitTc != null) await Until(async () => (await Get("/agents")).Contains(waitTc));
