@@ -210,7 +210,7 @@ public class PdfSigningService
         bool   doFormat = ap?.FormatName ?? true;
         bool   showFrame = ap?.ShowFrame ?? false;
         bool   bold      = ap?.Bold      ?? true;
-        float  userFont  = ap?.FontSizePt ?? 0f;           // 0 → otomatik font
+        float  userFontSize = ap?.FontSizePt ?? 0f;           // 0 → otomatik font
 
         var displayName = doFormat ? FormatSignerName(signerName) : (signerName ?? "");
         // An empty or null top text leaves only the name line, which also changes the automatic
@@ -229,53 +229,53 @@ public class PdfSigningService
             sigApp.SetContent(content);
             // Without the embedded font, a size of 0 leaves sizing to iText defaults rather than
             // the fit calculation below.
-            if (userFont > 0) sigApp.SetProperty(Property.FONT_SIZE, UnitValue.CreatePointValue(userFont));
+            if (userFontSize > 0) sigApp.SetProperty(Property.FONT_SIZE, UnitValue.CreatePointValue(userFontSize));
             sigApp.SetFontColor(ColorConstants.BLACK);
             sigApp.SetTextAlignment(TextAlignment.CENTER);
             sigApp.SetProperty(Property.BOLD_SIMULATION, bold);
             return sigApp;
         }
 
-        float ibx = rect.GetWidth();
-        float iby = rect.GetHeight();
+        float boxWidth = rect.GetWidth();
+        float boxHeight = rect.GetHeight();
 
-        float fFont = userFont;
-        if (fFont <= 0f)
+        float fontSize = userFontSize;
+        if (fontSize <= 0f)
         {
             // Otomatik font: padding = min(genişlik,yükseklik)*0.06; tüm satırlar hem
             // yüksekliğe (satır adımı 1.22) hem genişliğe sığan en büyük font, en az 4.
-            float pad = MathF.Max(2f, MathF.Min(ibx, iby) * 0.06f);
+            float pad = MathF.Max(2f, MathF.Min(boxWidth, boxHeight) * 0.06f);
             // Clamped to 1 so a box smaller than its padding never yields a zero or negative size.
-            float ibx2 = MathF.Max(1f, ibx - 2f * pad);
-            float iby2 = MathF.Max(1f, iby - 2f * pad);
+            float innerWidth = MathF.Max(1f, boxWidth - 2f * pad);
+            float innerHeight = MathF.Max(1f, boxHeight - 2f * pad);
             // Starting size makes every line fit the inner height at a 1.22 leading, e.g. 40 pt
             // inner height and two lines gives 40 / 2.44 ≈ 16.4 pt.
-            fFont = iby2 / (lines.Length * 1.22f);
+            fontSize = innerHeight / (lines.Length * 1.22f);
             foreach (var satirIcerik in lines)
             {
                 // Empty lines still count toward the height fit but are skipped for width.
                 if (satirIcerik.Length == 0) continue;
                 // Width is measured at 10 pt and scaled linearly, so a line 120 units wide at 10
                 // pt in a 60 pt inner width caps the size at 5 pt.
-                float gW = trFont!.GetWidth(satirIcerik, 10f);
-                if (gW > 0f) fFont = MathF.Min(fFont, 10f * MathF.Max(1f, ibx2) / gW);
+                float lineWidth = trFont.GetWidth(satirIcerik, 10f);
+                if (lineWidth > 0f) fontSize = MathF.Min(fontSize, 10f * MathF.Max(1f, innerWidth) / lineWidth);
             }
             // The 4 pt floor wins over both fits, so a very long name in a small box can overflow
             // the rectangle.
-            fFont = MathF.Max(4f, fFont);
+            fontSize = MathF.Max(4f, fontSize);
         }
 
         var paragraph = new Paragraph(content)
             .SetFont(trFont)
-            .SetFontSize(fFont)
-            .SetFixedLeading(fFont * 1.22f)
+            .SetFontSize(fontSize)
+            .SetFixedLeading(fontSize * 1.22f)
             .SetTextAlignment(TextAlignment.CENTER)
             .SetFontColor(ColorConstants.BLACK)
             .SetMargin(0f);
         paragraph.SetProperty(Property.BOLD_SIMULATION, bold);
 
         // Metin hücrede dikeyde ortalanır; çerçeve varsa hücre yüksekliğinden 1.5 pt düşülür.
-        float cellH = showFrame ? iby - 1.5f : iby;
+        float cellH = showFrame ? boxHeight - 1.5f : boxHeight;
         var cell = new Cell()
             .Add(paragraph)
             .SetVerticalAlignment(VerticalAlignment.MIDDLE)
