@@ -233,9 +233,8 @@ public class AgentHubService(
                             _lastCert = CertReader.Read(tok.DriverPath);
                             _lastTokenLabel = tok.Label;
                         }
-                        var info2 = _lastCert;
-                        tc = NormalizeTc(info2?.TcNo);
-                        info = new TokenStatusInfo(true, tok.Label, info2?.HolderName, info2?.TcNo, info2?.ValidFrom, info2?.ValidTo, info2?.Issuer, info2?.CertSerial);
+                        tc = NormalizeTc(_lastCert?.TcNo);
+                        info = new TokenStatusInfo(true, tok.Label, _lastCert?.HolderName, _lastCert?.TcNo, _lastCert?.ValidFrom, _lastCert?.ValidTo, _lastCert?.Issuer, _lastCert?.CertSerial);
                     }
                     else
                     {

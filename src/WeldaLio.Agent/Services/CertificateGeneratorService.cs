@@ -183,9 +183,9 @@ public class CertificateGeneratorService
         // Son çare: app ile kopyalanmış Inter fontu
         try
         {
-            var gui = System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "Inter-Regular.ttf");
-            if (File.Exists(gui))
-                return PdfFontFactory.CreateFont(gui, PdfEncodings.IDENTITY_H, PdfFontFactory.EmbeddingStrategy.FORCE_EMBEDDED);
+            var interPath = System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "Inter-Regular.ttf");
+            if (File.Exists(interPath))
+                return PdfFontFactory.CreateFont(interPath, PdfEncodings.IDENTITY_H, PdfFontFactory.EmbeddingStrategy.FORCE_EMBEDDED);
         }
         catch { }
         return null;

@@ -10,7 +10,6 @@ using iText.Signatures;
 using iText.Bouncycastle.X509;
 using iText.Bouncycastle.Crypto;
 using WeldaLio.Shared.DTOs;
-using BCull = Org.BouncyCastle.Math.BigInteger;
 
 namespace WeldaLio.Agent.Services;
 
@@ -31,13 +30,13 @@ public class DemoSigningService
         lock (_lock)
         {
             if (_cert != null) return;
-            var pk = new RsaKeyPairGenerator();
-            pk.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-            _keyPair = pk.GenerateKeyPair();
+            var keyGen = new RsaKeyPairGenerator();
+            keyGen.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+            _keyPair = keyGen.GenerateKeyPair();
             var gen = new X509V3CertificateGenerator();
             // Serial taken from the current tick count, so certificates made at different times
             // get different serials.
-            gen.SetSerialNumber(BCull.ValueOf(Math.Abs(DateTime.UtcNow.Ticks)));
+            gen.SetSerialNumber(BigInteger.ValueOf(Math.Abs(DateTime.UtcNow.Ticks)));
             var dn = new X509Name("CN=WeldaLio Demo Imza, O=Telrenix, C=TR");
             gen.SetIssuerDN(dn); gen.SetSubjectDN(dn);
             // Validity starts a day back so a clock slightly behind, or a different time zone,

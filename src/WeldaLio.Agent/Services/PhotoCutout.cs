@@ -94,14 +94,14 @@ public static class PhotoCutout
             var outT = results.First().AsTensor<float>();
 
             // D0 normalize
-            float mn = float.MaxValue, mv = float.MinValue;
-            for (int i = 0; i < outT.Length; i++) { float v = outT.GetValue(i); if (v < mn) mn = v; if (v > mv) mv = v; }
+            float min = float.MaxValue, max = float.MinValue;
+            for (int i = 0; i < outT.Length; i++) { float v = outT.GetValue(i); if (v < min) min = v; if (v > max) max = v; }
             // Min-max stretch to 0..255; a flat output map is clamped to a range of 1e-6 so the
             // division stays finite.
-            float rng = Math.Max(1e-6f, mv - mn);
+            float rng = Math.Max(1e-6f, max - min);
             using var gray = new SKBitmap(S, S, SKColorType.Gray8, SKAlphaType.Opaque);
             var gp = new byte[S * S];
-            for (int i = 0; i < gp.Length; i++) gp[i] = (byte)Math.Clamp((int)((outT.GetValue(i) - mn) / rng * 255f), 0, 255);
+            for (int i = 0; i < gp.Length; i++) gp[i] = (byte)Math.Clamp((int)((outT.GetValue(i) - min) / rng * 255f), 0, 255);
             // The bytes go straight into the bitmap memory, which assumes a Gray8 stride of
             // exactly S bytes per row.
             Marshal.Copy(gp, 0, gray.GetPixels(), gp.Length);

@@ -71,8 +71,7 @@ public class Pkcs11ExternalSignature : IExternalSignature
             // Raw CKM_RSA_PKCS only pads and signs, so the hash and DigestInfo must be built on
             // this side.
             using var rsaMechanism = _factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS);
-            var signature = _session.Sign(rsaMechanism, _privateKey, digestInfo);
-            return signature;
+            return _session.Sign(rsaMechanism, _privateKey, digestInfo);
         }
         catch (Pkcs11Exception ex)
         {
@@ -84,8 +83,7 @@ public class Pkcs11ExternalSignature : IExternalSignature
 
             // Fallback: provide raw message, let the token do SHA-256 internally
             using var shaRsaMechanism = _factories.MechanismFactory.Create(CKM.CKM_SHA256_RSA_PKCS);
-            var signature = _session.Sign(shaRsaMechanism, _privateKey, message);
-            return signature;
+            return _session.Sign(shaRsaMechanism, _privateKey, message);
         }
     }
 }
